@@ -119,7 +119,7 @@ public partial class App : Application, IDisposable
 
         // Not awaited on purpose, so the update check runs alongside startup instead of holding it
         // up.
-        shell.Updates.CheckAsync();
+        shell.Updates.CheckAsync(quiet: true);
         // This is an async void override; an exception after this await reaches the dispatcher
         // handler rather than a caller.
         await shell.StartAsync();

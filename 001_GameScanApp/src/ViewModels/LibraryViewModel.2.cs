@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using GameScan.Core.Api;
 using GameScan.Core.Detection;
@@ -284,7 +285,7 @@ public sealed class LibraryViewModel : ObservableObject
     {
         try
         {
-            var profile = await _api.GetProfileAsync();
+            var profile = await _api.GetProfileAsync(CancellationToken.None);
 
             // An empty library that has never been synced gets its own wording; a count of zero
             // after an earlier sync still shows the count and date.
@@ -344,7 +345,7 @@ public sealed class LibraryViewModel : ObservableObject
         }
 
         var unreadable = outcome.Sources
-            .Where(source => source.State == SourceState.Error)
+            .Where(source => source.State == SourceState.Failed)
             .Select(source => source.Source)
             .ToList();
 
@@ -387,9 +388,9 @@ public sealed class LibraryViewModel : ObservableObject
         Sources.FirstOrDefault(source => source.Name == progress.Source)?.Apply(progress);
 
         var done = Sources.Count(source =>
-            source.State is SourceState.Done or SourceState.Error);
+            source.State is SourceState.Done or SourceState.Failed);
 
-        // Done and Error both count as answered; with 4 sources and 3 answered this gives 75. With
+        // Done and Failed both count as answered; with 4 sources and 3 answered this gives 75. With
         // no sources at all it reads 100 rather than dividing by zero.
         ScanProgress = Sources.Count == 0 ? 100 : 100.0 * done / Sources.Count;
     }
@@ -424,7 +425,7 @@ public sealed class LibraryViewModel : ObservableObject
             var sent = new List<DetectedGame>();
             sent.AddRange(rows.Select(row => row.Game));
 
-            var outcome = await _api.SyncGamesAsync(sent);
+            var outcome = await _api.SyncGamesAsync(sent, CancellationToken.None);
 
             // Results are matched to rows by position, stopping at the shorter of the two lists so
             // a short reply cannot index past either.

@@ -45,7 +45,7 @@ public sealed class SourceRowViewModel : ObservableObject
         StatusText = progress.State switch
         {
             SourceState.Scanning => "Looking…",
-            SourceState.Finished => Text.Count(progress.Count, "game"),
+            SourceState.Done => Text.Count(progress.Count, "game"),
             SourceState.Failed => "Couldn't read",
             _ => "Waiting",
         };
@@ -157,8 +157,8 @@ public sealed class GameRowViewModel : ObservableObject
     {
         ArgumentNullException.ThrowIfNull(result);
 
-        // On error the detail holds the server's message; any earlier success text is overwritten.
-        if (result.Status == SyncStatus.Error)
+        // On failure the detail holds the server's message; any earlier success text is overwritten.
+        if (result.Status == SyncStatus.Failed)
         {
             Status = RowStatus.Error;
             StatusText = "Couldn't sync";
@@ -167,8 +167,8 @@ public sealed class GameRowViewModel : ObservableObject
         }
 
         Status = RowStatus.Success;
-        // Any non-error status other than Created counts as "Updated".
-        StatusText = result.Status == SyncStatus.Created ? "Added" : "Updated";
+        // Any status other than Failed and Added counts as "Updated".
+        StatusText = result.Status == SyncStatus.Added ? "Added" : "Updated";
         // A matched catalog title is only noted, not displayed; unmatched games show no detail.
         StatusDetail = result.MatchedGameTitle is null ? null : "In the AlviLia catalog";
     }

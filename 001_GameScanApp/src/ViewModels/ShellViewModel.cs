@@ -91,7 +91,7 @@ public sealed class ShellViewModel : ObservableObject
     /// <summary>Called once the window exists: restore a saved session, or sign in first.</summary>
     public async Task StartAsync()
     {
-        if (await _session.TryRestoreAsync())
+        if (await _session.TryRestoreAsync(CancellationToken.None))
         {
             ShowLibrary();
             return;
@@ -141,7 +141,7 @@ public sealed class ShellViewModel : ObservableObject
 
     private async Task SignOutAsync()
     {
-        await _session.SignOutAsync();
+        await _session.SignOutAsync(CancellationToken.None);
         // Runs after sign-out has finished, so the sign-in screen never appears while the session
         // is still active.
         ShowSignIn();

@@ -233,7 +233,7 @@ public sealed class AlviLiaApiClient
 
                 if (response is not null && response.StatusCode == HttpStatusCode.Unauthorized)
                 {
-                    throw new AuthException("Your sign-in has expired. Sign in again.", reauthenticationRequired: true);
+                    throw new AuthException("Your sign-in has expired. Sign in again.", sessionRejected: true);
                 }
 
                 // A null response means the send failed without an answer: a network error or an

@@ -122,6 +122,23 @@ public static partial class InstalledProgramClassifier
     }
 
     /// <summary>
+    /// Launchers, anti-cheat and infrastructure: never a game, whoever publishes it. A blank name
+    /// counts as never a game.
+    /// </summary>
+    public static bool IsNeverGame(string? displayName, string? publisher)
+    {
+        if (string.IsNullOrWhiteSpace(displayName))
+        {
+            return true;
+        }
+
+        string name = displayName.Trim();
+        return LauncherNames.Contains(name, StringComparer.OrdinalIgnoreCase)
+            || NeverGamePhrases.Concat(HardNonGameWords).Any(phrase => Phrase.IsIn(name, phrase))
+            || (publisher is not null && NeverGamePhrases.Any(phrase => Phrase.IsIn(publisher, phrase)));
+    }
+
+    /// <summary>
     /// Publisher matching is whole-word, so "sega" does not match inside a longer word.
     /// </summary>
     public static bool IsGamePublisher(string? publisher) =>

@@ -10,6 +10,9 @@ namespace GameScan.Core.Detection;
 /// </summary>
 internal static partial class Phrase
 {
+    /// <summary>Whether the phrase stands in the text as a whole word.</summary>
+    public static bool IsIn(string text, string phrase) => Find(text, phrase, 0) is not null;
+
     /// <summary>First place the phrase appears as a whole word, scanning from <paramref name="startIndex"/>.</summary>
     public static (int Start, int Length)? Find(string text, string phrase, int startIndex)
     {
