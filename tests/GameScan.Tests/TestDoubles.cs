@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using GameScan.App.Updates;
 using GameScan.Core.Auth;
@@ -24,6 +25,17 @@ internal sealed class FakeServer(Func<HttpRequestMessage, string, HttpResponseMe
         }
 
         return answer(request, body);
+    }
+}
+
+internal static class Loopback
+{
+    /// <summary>A port on this machine that nothing listens on.</summary>
+    public static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 }
 
@@ -85,7 +97,7 @@ internal sealed class TempFolder : IDisposable
 /// <summary>An installed copy whose feed offers what the test says.</summary>
 internal sealed class FakeUpdater : IAppUpdater
 {
-    public bool IsInstalled { get; init; } = true;
+    public bool IsInstalled => true;
 
     public AvailableUpdate? Offer { get; init; }
 

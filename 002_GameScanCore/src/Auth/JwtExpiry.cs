@@ -33,6 +33,7 @@ public static class JwtExpiry
             using var document = JsonDocument.Parse(Base64Url.DecodeFromChars(parts[1]));
             if (document.RootElement.ValueKind == JsonValueKind.Object
                 && document.RootElement.TryGetProperty("exp", out var exp)
+                && exp.ValueKind == JsonValueKind.Number
                 && exp.TryGetInt64(out var seconds))
             {
                 // A numeric exp of 1700000000 becomes that count of seconds after 1970-01-01 UTC.
