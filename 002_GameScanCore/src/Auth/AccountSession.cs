@@ -49,9 +49,9 @@ public sealed class AccountSession : AuthSessionBase
 
     /// <summary>
     /// Posts the body and reads the token pair. A 400 or 401 is a refusal with
-    /// <paramref name="refusedMessage"/>; no
-    /// answer, a timeout or any other failure is trouble reaching AlviLia, which keeps a saved
-    /// session. The caller's own cancellation stays an OperationCanceledException.
+    /// <paramref name="refusedMessage"/>; no answer, a timeout or any other failure is trouble
+    /// reaching AlviLia, which keeps a saved session. The caller's own cancellation stays an
+    /// OperationCanceledException.
     /// </summary>
     private async Task<TokenReply> PostAsync(Uri url, object body, string refusedMessage, bool sessionRejected, CancellationToken cancellationToken)
     {
