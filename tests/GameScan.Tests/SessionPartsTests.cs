@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Net;
 using System.Text;
 using Duende.IdentityModel.OidcClient.Browser;
@@ -60,7 +61,7 @@ public sealed class SessionPartsTests
     public void Jwt_expiry_reads_exp_and_falls_back_to_five_minutes()
     {
         var now = new DateTimeOffset(2026, 12, 14, 10, 0, 0, TimeSpan.Zero);
-        string Jwt(string payload) => "e30." + Convert.ToBase64String(Encoding.UTF8.GetBytes(payload)).TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".sig";
+        string Jwt(string payload) => "e30." + Base64Url.EncodeToString(Encoding.UTF8.GetBytes(payload)) + ".sig";
 
         Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(1700000000), JwtExpiry.Read(Jwt("""{"sub":"ada","exp":1700000000}"""), now));
         Assert.Equal(now.AddMinutes(5), JwtExpiry.Read("opaque-refreshable-token", now));

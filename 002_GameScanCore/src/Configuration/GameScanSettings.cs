@@ -105,9 +105,8 @@ public sealed class GameScanSettings
             throw new SettingsException("The CaldeTor settings are missing or incomplete: they need an absolute Authority and RedirectUri, a ClientId and a Scope.");
         }
 
-        var isProductionApi = installedApi is not null
-            && Uri.TryCreate(WithSlash(installedApi), UriKind.Absolute, out var production)
-            && production == apiBaseUrl;
+        var isProductionApi = Uri.TryCreate(installedApi, UriKind.Absolute, out var production)
+            && AsFolder(production) == apiBaseUrl;
 
         return new GameScanSettings(apiBaseUrl, webBaseUrl, updateFeedUrl, method, allowInsecureHttp, caldeTor, isProductionApi);
     }
@@ -162,13 +161,10 @@ public sealed class GameScanSettings
     }
 
     /// <summary>An address that relative paths are joined to, so it ends in "/".</summary>
-    private static Uri FolderAddress(Dictionary<string, string?> text, string setting)
-    {
-        var address = Address(text, setting);
-        return new Uri(WithSlash(address.AbsoluteUri));
-    }
+    private static Uri FolderAddress(Dictionary<string, string?> text, string setting) => AsFolder(Address(text, setting));
 
-    private static string WithSlash(string address) => address.EndsWith('/') ? address : address + "/";
+    private static Uri AsFolder(Uri address) =>
+        address.AbsoluteUri.EndsWith('/') ? address : new Uri(address.AbsoluteUri + "/");
 
     /// <summary>The CaldeTor object, or null when it lacks a part or an address isn't absolute.</summary>
     private static CaldeTorSettings? ReadCaldeTor(JsonElement value)
