@@ -69,6 +69,19 @@ public sealed class CaldeTorSignInTests : IAsyncLifetime
         Assert.Null(_store.Saved);
     }
 
+    [Fact]
+    public async Task Signing_out_of_CaldeTor_leaves_the_email_session_saved_on_this_PC_working()
+    {
+        var address = new Uri(_server.Urls.Single() + "/");
+        using var account = new AccountSession(_http, address, _store);
+        await account.SignInAsync("grace@example.com", "unused", CancellationToken.None);
+        await StartShellAsync(_ => { });
+
+        await _session!.SignOutAsync(CancellationToken.None);
+
+        Assert.True(await account.TryRestoreAsync(CancellationToken.None));
+    }
+
     private async Task<ShellViewModel> StartShellAsync(Action<Uri> openBrowser)
     {
         var address = new Uri(_server.Urls.Single() + "/");

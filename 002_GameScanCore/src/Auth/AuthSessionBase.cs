@@ -1,3 +1,4 @@
+using System.Diagnostics.CodeAnalysis;
 using GameScan.Core.Configuration;
 
 namespace GameScan.Core.Auth;
@@ -63,7 +64,7 @@ public abstract class AuthSessionBase : IAuthSession, ITokenProvider, IDisposabl
         // A session saved for another method or server is left on disk for that one rather than
         // cleared.
         var stored = _store.Load();
-        if (stored is null || stored.Method != Method || !string.Equals(stored.Server, _server, StringComparison.OrdinalIgnoreCase))
+        if (!IsOwn(stored))
         {
             return false;
         }
@@ -147,8 +148,10 @@ public abstract class AuthSessionBase : IAuthSession, ITokenProvider, IDisposabl
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            // Falls back to disk so a session saved but not yet restored can still be revoked.
-            refreshToken = _tokens?.RefreshToken ?? _store.Load()?.RefreshToken;
+            // Falls back to disk so a session saved but not yet restored can still be revoked; one
+            // saved for another method or server is never sent here.
+            var stored = _store.Load();
+            refreshToken = _tokens?.RefreshToken ?? (IsOwn(stored) ? stored.RefreshToken : null);
             // Cleared while still inside the gate, so no refresh running alongside can put the
             // tokens back.
             ForgetSession();
@@ -260,7 +263,15 @@ public abstract class AuthSessionBase : IAuthSession, ITokenProvider, IDisposabl
     {
         _tokens = null;
         DisplayName = null;
-        // Clears the disk copy too, so a rejected session isn't restored on the next start.
-        _store.Clear();
+        // Clears the disk copy too, so a rejected session isn't restored on the next start; one
+        // saved for another method or server is left for that one.
+        var stored = _store.Load();
+        if (stored is null || IsOwn(stored))
+        {
+            _store.Clear();
+        }
     }
+
+    private bool IsOwn([NotNullWhen(true)] StoredSession? stored) =>
+        stored is not null && stored.Method == Method && string.Equals(stored.Server, _server, StringComparison.OrdinalIgnoreCase);
 }
