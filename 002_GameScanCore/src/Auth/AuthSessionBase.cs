@@ -150,8 +150,7 @@ public abstract class AuthSessionBase : IAuthSession, ITokenProvider, IDisposabl
         {
             // Falls back to disk so a session saved but not yet restored can still be revoked; one
             // saved for another method or server is never sent here.
-            var stored = _store.Load();
-            refreshToken = _tokens?.RefreshToken ?? (IsOwn(stored) ? stored.RefreshToken : null);
+            refreshToken = _tokens?.RefreshToken ?? (_store.Load() is var stored && IsOwn(stored) ? stored.RefreshToken : null);
             // Cleared while still inside the gate, so no refresh running alongside can put the
             // tokens back.
             ForgetSession();
