@@ -39,7 +39,7 @@ public sealed class GogGameSource : IGameSource
             {
                 Name = name,
                 Store = GameStores.Gog,
-                DetectionSource = "GOG registry",
+                DetectionSource = DetectionSources.GogRegistry,
                 StoreGameId = id,
                 InstallLocation = PathText.Normalize(entry.Get("path")),
                 Version = entry.Get("ver"),

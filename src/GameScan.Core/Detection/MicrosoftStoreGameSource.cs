@@ -42,7 +42,7 @@ public sealed class MicrosoftStoreGameSource : IGameSource
             {
                 Name = DisplayNameOf(package),
                 Store = GameStores.MicrosoftStore,
-                DetectionSource = "Microsoft Store package",
+                DetectionSource = DetectionSources.MicrosoftStorePackage,
                 StoreGameId = package.FamilyName,
                 Publisher = package.PublisherDisplayName,
                 InstallLocation = PathText.Normalize(package.InstallLocation),

@@ -101,7 +101,7 @@ public sealed class RegistryGameSource : IGameSource
         {
             Name = displayName,
             Store = StoreFor(publisher, fromUbisoft: ubisoft),
-            DetectionSource = "Windows installed programs",
+            DetectionSource = DetectionSources.InstalledPrograms,
             StoreGameId = entry.KeyName,
             Publisher = publisher,
             InstallLocation = PathText.Normalize(entry.Get("InstallLocation")),
@@ -127,15 +127,15 @@ public sealed class RegistryGameSource : IGameSource
         // to Ubisoft Connect.
         if (fromUbisoft || Has(publisher, "ubisoft"))
         {
-            return "Ubisoft Connect";
+            return GameStores.Ubisoft;
         }
 
         if (Has(publisher, "electronic arts"))
         {
-            return "EA app";
+            return GameStores.Ea;
         }
 
-        return Has(publisher, "blizzard") ? "Battle.net" : "Other";
+        return Has(publisher, "blizzard") ? GameStores.BattleNet : GameStores.Other;
     }
 
     private static bool Has(string? text, string value)

@@ -22,7 +22,7 @@ public sealed class SteamGameSource : IGameSource
         _registry = registry;
     }
 
-    public string Name => "Steam";
+    public string Name => GameStores.Steam;
 
     public IReadOnlyList<DetectedGame> FindGames(CancellationToken cancellationToken)
     {
@@ -183,8 +183,8 @@ public sealed class SteamGameSource : IGameSource
         return new DetectedGame
         {
             Name = name,
-            Store = "Steam",
-            DetectionSource = "Steam library",
+            Store = GameStores.Steam,
+            DetectionSource = DetectionSources.SteamLibrary,
             StoreGameId = appId,
             InstallLocation = string.IsNullOrEmpty(installDir)
                 ? null
