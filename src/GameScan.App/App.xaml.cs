@@ -44,7 +44,7 @@ public partial class App : Application, IDisposable
                 Path.Combine(AppContext.BaseDirectory, "appsettings.Local.json"),
             };
 
-            // Later paths presumably override earlier ones, so the local copy wins over the
+            // Later paths override earlier ones, so the local copy wins over the
             // installed file; environment variables are passed in as a lookup.
             settings = GameScanSettings.Load(paths, Environment.GetEnvironmentVariable);
         }

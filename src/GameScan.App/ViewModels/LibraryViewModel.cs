@@ -422,10 +422,7 @@ public sealed class LibraryViewModel : ObservableObject
 
         try
         {
-            var sent = new List<DetectedGame>();
-            sent.AddRange(rows.Select(row => row.Game));
-
-            var outcome = await _api.SyncGamesAsync(sent, CancellationToken.None);
+            var outcome = await _api.SyncGamesAsync([.. rows.Select(row => row.Game)], CancellationToken.None);
 
             // Results are matched to rows by position, stopping at the shorter of the two lists so
             // a short reply cannot index past either.

@@ -87,7 +87,7 @@ public sealed class LoopbackBrowser : IBrowser
                 if (context.Request.Url is not { } received
                     || !string.Equals(received.AbsolutePath, _redirectUri.AbsolutePath, StringComparison.OrdinalIgnoreCase))
                 {
-                    context.Response.StatusCode = 404;
+                    context.Response.StatusCode = (int)HttpStatusCode.NotFound;
                     context.Response.Close();
                     continue;
                 }

@@ -1,5 +1,4 @@
 using System.Globalization;
-using Microsoft.Win32;
 
 namespace GameScan.Core.Detection;
 

@@ -1,5 +1,3 @@
-using GameScan.Core.Detection;
-
 namespace GameScan.Core.Detection;
 
 /// <summary>
